@@ -872,7 +872,7 @@ namespace Nicort.Providers.Shitaraba {
 				case 6: // 新しいURL スレ
 					boardName = parts[2] + "/" + parts[3];
 					bdesc = new BoardDesc(new BoardKey(Domain, boardName), location.Host, boardName);
-					adesc = new ArticleDesc(new ArticleKey(Domain, parts[2], parts[3]), location.Host, boardName, parts[4]);
+					adesc = new ArticleDesc(new ArticleKey(Domain, boardName, parts[4]), location.Host, boardName, parts[4]);
 					return true;
 				default:
 					bdesc = null;
