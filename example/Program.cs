@@ -13,6 +13,8 @@ using Nicort.Providers.P2P;
 namespace Nicort.Example {
 	static class Program {
 		static readonly Service[] Services = DiFramework.Injector.CreateAll<Service>(typeof(Service).Assembly);
+		// reads saved dat files
+		static readonly Service Nichannel = Services.Single(delegate(Service s) { return s.Domain == "2ch.net"; });
 		const string Usage = "usage: boards 2ch|cha2|jikkyo | threads URL | read URL|FILE [ROUNDS] | post URL NAME MAIL TEXT | replay FILE SECONDS | p2p URL PORT [PEERPORT]";
 
 		static int Main(string[] args) {
@@ -79,7 +81,7 @@ namespace Nicort.Example {
 			Service service;
 			ArticleReader reader;
 			if (File.Exists(source)) {
-				service = Services.Single(delegate(Service s) { return s.Domain == "2ch.net"; });
+				service = Nichannel;
 				reader = service.CreateArticleReader(File.OpenRead(source));
 			} else {
 				ArticleDesc adesc;
@@ -101,16 +103,16 @@ namespace Nicort.Example {
 			Service service = Parse(url, out adesc);
 			HttpPostingContext context = new HttpPostingContext();
 			PostingSession session = service.CreatePostingSession(adesc, name, mail, text.Split('\n'));
-			string reply = session.PostMessage(context, TimeSpan.FromSeconds(30), null);
+			TimeSpan timeout = TimeSpan.FromSeconds(30);
+			string reply = session.PostMessage(context, timeout, null);
 			if (reply != null && reply.Contains("書き込み確認"))
-				reply = session.PostMessage(context, TimeSpan.FromSeconds(30), null);
+				reply = session.PostMessage(context, timeout, null);
 			Console.WriteLine(reply);
 		}
 
 		static void Replay(string file, int seconds) {
-			Service nichannel = Services.Single(delegate(Service s) { return s.Domain == "2ch.net"; });
 			Comment[] comments;
-			using (ArticleReader reader = nichannel.CreateArticleReader(File.OpenRead(file)))
+			using (ArticleReader reader = Nichannel.CreateArticleReader(File.OpenRead(file)))
 				comments = reader.GetNewComments().ToArray();
 			Uri url = DatService.RegisterDataSet(comments, comments[0].Time);
 			BoardDesc? bdesc;
