@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -94,6 +95,20 @@ namespace Nicort.Tests {
 			Assert.Equal(sent.Body, received.Body);
 			Assert.Equal(sent.Data, received.Data);
 			Assert.Equal(CommentType.T512_IsBroadcastDirect, received.Type & CommentType.T512_IsBroadcastDirect);
+
+			// a peer whose regional settings use other date and time separators
+			CultureInfo culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+			culture.DateTimeFormat.DateSeparator = "-";
+			culture.DateTimeFormat.TimeSeparator = ".";
+			CultureInfo saved = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = culture;
+			try {
+				a.Broadcast(null, key, new Comment(6, sent.Time, sent.Body, sent.Data, CommentType.Normal));
+			} finally {
+				CultureInfo.CurrentCulture = saved;
+			}
+			WaitFor(delegate() { return received.Number == 6; });
+			Assert.Equal(sent.Time, received.Time);
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -259,7 +260,7 @@ namespace Nicort.Providers.P2P {
 					session.SendNotify("BROADCAST",
 						received,
 						comment.Number.ToString(),
-						postTime.ToString("yyyy/MM/dd HH:mm:ss.FFF"),
+						postTime.ToString("yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture),
 						lines,
 						string.Join(Environment.NewLine, comment.Data));
 				} else if (session.ProtocolVersion == Protocol.VersionToSendRawDataOld ) {
@@ -335,7 +336,7 @@ namespace Nicort.Providers.P2P {
 				ArticleKey akey = ConvertToArticleKey(session, tr.RequestData[0]);
 				int number = Int32.Parse(tr.RequestData[1]);
 				if (session.ProtocolVersion < Protocol.VersionToCrawl) break;
-				DateTime time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", null);
+				DateTime time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture);
 				time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
 				string[] lines = tr.RequestData[3].Split(SEPARATER_NEW, StringSplitOptions.None);
 				string[] data = tr.RequestData[4].Split(SEPARATER_NEW, StringSplitOptions.None);
@@ -383,7 +384,7 @@ namespace Nicort.Providers.P2P {
 
 				if (!this.productCache.Add(advId)) break;
 				int fwdCount = 0;
-				if (string.IsNullOrEmpty(userAssociateTag) || AdvUserCache.Add(userAssociateTag, false)) fwdCount = this.AdvertiseProduct(advId, idType, productId, userAssociateTag, userScreenName, userComment, bindings, null);
+				if (string.IsNullOrEmpty(userAssociateTag) || AdvUserCache.Add(userAssociateTag, false)) fwdCount = this.AdvertiseProduct(advId, idType, productId, userAssociateTag, userScreenName, userComment, bindings, session);
 				if (fwdCount > 0) fwdCount--;
 				if (this.OnAdvertiseProduct != null) this.OnAdvertiseProduct(session, idType, productId, userAssociateTag, userScreenName, userComment, nodeAssociateTag, bindings, fwdCount);
 				break;
