@@ -260,7 +260,7 @@ namespace Nicort.Providers.P2P {
 					session.SendNotify("BROADCAST",
 						received,
 						comment.Number.ToString(),
-						postTime.ToString("yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture),
+						Utility.Serialize(postTime),
 						lines,
 						string.Join(Environment.NewLine, comment.Data));
 				} else if (session.ProtocolVersion == Protocol.VersionToSendRawDataOld ) {
