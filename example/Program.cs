@@ -73,7 +73,7 @@ namespace Nicort.Example {
 		}
 
 		static void Print(Service service, Comment comment) {
-			CommentContents c = service.ExtractCommectContents(comment);
+			CommentContents c = service.ExtractCommentContents(comment);
 			Console.WriteLine("{0} {1:u} [{2}] {3} ◆{4} <{5}> ID:{6}: {7}", comment.Number, comment.Time, service.CheckCommentType(comment.Number, comment.Body, comment.Data), c.Author, c.Trip, c.Mail, c.Hash, string.Join(" / ", comment.Body));
 		}
 

@@ -62,9 +62,9 @@ namespace Nicort.Tests {
 			Assert.Equal(new[] { "一行目", "二行目" }, comments[0].Body);
 			Assert.Equal(new DateTime(2024, 1, 2, 3, 34, 56, 780, DateTimeKind.Utc), comments[0].Time);
 			Assert.Equal(new[] { CommentType.T2_IsSage, CommentType.Normal, CommentType.T1_IsDeleted }, comments.Select(delegate(Comment c) { return service.CheckCommentType(c.Number, c.Body, c.Data); }));
-			CommentContents contents = service.ExtractCommectContents(comments[1]);
+			CommentContents contents = service.ExtractCommentContents(comments[1]);
 			Assert.Equal(new[] { "コテ", "TRIPabc", "efgh5678" }, new[] { contents.Author, contents.Trip, contents.Hash });
-			Assert.Null(service.ExtractCommectContents(comments[0]).Trip);
+			Assert.Null(service.ExtractCommentContents(comments[0]).Trip);
 
 			Assert.Empty(reader.GetNewComments());
 			reader.Reset();
@@ -82,7 +82,7 @@ namespace Nicort.Tests {
 			Assert.Equal(new[] { 5, 7 }, ca.Select(delegate(Comment c) { return c.Number; }));
 			Assert.Equal(new DateTime(2024, 1, 1, 15, 0, 1, DateTimeKind.Utc), ca[0].Time);
 			Assert.Equal(ca.RequestTime, ca[1].Time);
-			Assert.Equal("ID0005", service.ExtractCommectContents(ca[0]).Hash);
+			Assert.Equal("ID0005", service.ExtractCommentContents(ca[0]).Hash);
 			Assert.Equal(CommentType.T2_IsSage, service.CheckCommentType(5, ca[0].Body, ca[0].Data));
 			Assert.Equal(CommentType.T1_IsDeleted, service.CheckCommentType(7, ca[1].Body, ca[1].Data));
 			Assert.Equal(CommentType.T4_IsSystem, ServiceOf("2ch.net").CheckCommentType(1001, null, new[] { "１００１", "", "Over 1000 Thread" }));

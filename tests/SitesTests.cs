@@ -73,7 +73,7 @@ namespace Nicort.Tests {
 			Assert.Contains("書きこみました", reply);
 
 			Comment added = reader.GetNewComments().Single();
-			CommentContents contents = service.ExtractCommectContents(added);
+			CommentContents contents = service.ExtractCommentContents(added);
 			Assert.Equal(seeded + 1, added.Number);
 			Assert.Equal(new[] { "テスター", "sage", "書き込みテスト" }, new[] { contents.Author, contents.Mail, contents.Body });
 		}

@@ -181,11 +181,11 @@ namespace Nicort.Providers.P2P {
 		private void BroadcastBoostingMessage(ISession updatedsession) {
 			if (updatedsession.ProtocolVersion < Protocol.VersionToBoost) return;
 
-			PeerSession newisAlive = (PeerSession)updatedsession;
-			if (newisAlive.ProtocolVersion < Protocol.VersionToCrawl)
-				newisAlive.SendNotify("BOOST", new string[] { "12.00" });
+			PeerSession session = (PeerSession)updatedsession;
+			if (session.ProtocolVersion < Protocol.VersionToCrawl)
+				session.SendNotify("BOOST", new string[] { "12.00" });
 			else
-				newisAlive.SendNotify("BOOST", new string[] { "60.00" });
+				session.SendNotify("BOOST", new string[] { "60.00" });
 		}
 
 		private PeerSession EstablishSessionWith(TcpClient client, Version protocol, Version program, Guid peerId, bool servermode) {
@@ -270,7 +270,7 @@ namespace Nicort.Providers.P2P {
 						lines,
 						string.Join(Environment.NewLine, comment.Data));
 				} else {
-					if (commentContents == null) commentContents = this.Service.ExtractCommectContents(comment);
+					if (commentContents == null) commentContents = this.Service.ExtractCommentContents(comment);
 					if (commentContents.Time != null) {
 						if (session.ProtocolVersion >= Protocol.VersionToSendFullFields) {
 							session.SendNotify("BROADCAST",
@@ -338,8 +338,8 @@ namespace Nicort.Providers.P2P {
 				if (session.ProtocolVersion < Protocol.VersionToCrawl) break;
 				DateTime time = DateTime.ParseExact(tr.RequestData[2], "yyyy/MM/dd HH:mm:ss.FFF", CultureInfo.InvariantCulture);
 				time = DateTime.SpecifyKind(time, DateTimeKind.Utc);
-				string[] lines = tr.RequestData[3].Split(SEPARATER_NEW, StringSplitOptions.None);
-				string[] data = tr.RequestData[4].Split(SEPARATER_NEW, StringSplitOptions.None);
+				string[] lines = tr.RequestData[3].Split(SEPARATOR_NEW, StringSplitOptions.None);
+				string[] data = tr.RequestData[4].Split(SEPARATOR_NEW, StringSplitOptions.None);
 				this.RelayMessage(session, akey, number, time, lines, data);
 				break;
 			}
@@ -400,17 +400,17 @@ namespace Nicort.Providers.P2P {
 			}
 		}
 
-		private static readonly string[] SEPARATER_NEW = new string[] { Environment.NewLine };
-		private static readonly string[] SEPARATER_OLD = new string[] { Environment.NewLine, "<nicort:br/>" };
+		private static readonly string[] SEPARATOR_NEW = new string[] { Environment.NewLine };
+		private static readonly string[] SEPARATOR_OLD = new string[] { Environment.NewLine, "<nicort:br/>" };
 
 		internal static string ConvertFromLocationId(PeerSession session, ArticleKey locationId) {
 			if (session.ProtocolVersion >= Protocol.VersionToUseLocationId)
 				return locationId.ToString();
 
-			string[] phases = locationId.PermanentUrl.AbsolutePath.Split(new char[] { '/' });
-			if (phases.Length != 3) throw new FormatException();
-			if (phases[0].Length > 0) throw new FormatException();
-			return string.Format("{0}/{1}.dat", phases[1], phases[2]);
+			string[] parts = locationId.PermanentUrl.AbsolutePath.Split(new char[] { '/' });
+			if (parts.Length != 3) throw new FormatException();
+			if (parts[0].Length > 0) throw new FormatException();
+			return string.Format("{0}/{1}.dat", parts[1], parts[2]);
 		}
 
 		internal static ArticleKey ConvertToArticleKey(PeerSession session, string receivedLocation) {

@@ -285,8 +285,8 @@ namespace Nicort.Providers {
 			return CheckCommentTypeImpl(number, body, data);
 		}
 
-		public CommentContents ExtractCommectContents(Comment comment) {
-			return ExtractCommectContentsImpl(comment);
+		public CommentContents ExtractCommentContents(Comment comment) {
+			return ExtractCommentContentsImpl(comment);
 		}
 
 		public PostingSession CreatePostingSession(ArticleDesc desc, string author, string mailto, string[] body) {
@@ -302,7 +302,7 @@ namespace Nicort.Providers {
 		protected abstract ArticleReader CreateArticleReaderImpl(ArticleDesc desc);
 		protected abstract ArticleReader CreateArticleReaderImpl(Stream stream);
 		protected abstract CommentType CheckCommentTypeImpl(int number, string[] body, string[] data);
-		protected abstract CommentContents ExtractCommectContentsImpl(Comment comment);
+		protected abstract CommentContents ExtractCommentContentsImpl(Comment comment);
 		protected abstract PostingSession CreatePostingSessionImpl(ArticleDesc desc, string author, string mailto, string[] body);
 	}
 

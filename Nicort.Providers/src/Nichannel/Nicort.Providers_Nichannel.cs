@@ -176,7 +176,7 @@ namespace Nicort.Providers.Nichannel {
 		/// Captures everything between "&lt;input " and the closing '&gt;' of each tag as one
 		/// attribute string.
 		/// </summary>
-		static readonly Regex reInupt = new Regex("<input (?<attr>[^>]+)>", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);
+		static readonly Regex reInput = new Regex("<input (?<attr>[^>]+)>", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);
 		static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1);
 		static readonly string[] FieldOrder = new string[] {"submit", "FROM", "mail", "MESSAGE", "bbs", "key", "time"};
 
@@ -200,7 +200,7 @@ namespace Nicort.Providers.Nichannel {
 		void UpdateFromHtml(string html, HttpPostingContext context) {
 			// Attributes are split on spaces and then at the first '=', so name="bbs" becomes key
 			// "name" with the quoted value "\"bbs\""; the quotes are removed below.
-			foreach (Match m in reInupt.Matches(html)) {
+			foreach (Match m in reInput.Matches(html)) {
 				if (m.Groups["attr"].Success) {
 					Dictionary<string, string> attrs = new Dictionary<string, string>();
 					foreach (string kv in m.Groups["attr"].Value.Trim().Split(' ')) {
@@ -344,8 +344,8 @@ namespace Nicort.Providers.Nichannel {
 			return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], false);
 		}
 
-		protected override CommentContents ExtractCommectContentsImpl(Comment comment) {
-			return NichannelUtil.ExtractCommectContents(comment);
+		protected override CommentContents ExtractCommentContentsImpl(Comment comment) {
+			return NichannelUtil.ExtractCommentContents(comment);
 		}
 
 		/// <summary>
@@ -356,8 +356,8 @@ namespace Nicort.Providers.Nichannel {
 			string[] parts = desc.WebEntityUrl.AbsolutePath.Trim('/').Split('/');
 			//にちゃんの場合はbbsCgiUri, articleUriをそのまま使える
 			string postingUrl = GetPostingUrl(desc);
-			string refereUrl = GetRefererUrlForPosting(desc);
-			return new PostingSessionImpl(desc, postingUrl, refereUrl, parts[0], parts[1], author, mailto, body);
+			string refererUrl = GetRefererUrlForPosting(desc);
+			return new PostingSessionImpl(desc, postingUrl, refererUrl, parts[0], parts[1], author, mailto, body);
 		}
 
 		protected string GetPostingUrl(ArticleDesc desc) {
@@ -495,8 +495,8 @@ namespace Nicort.Providers.LiveRacing {
 			return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], false);
 		}
 
-		protected override CommentContents ExtractCommectContentsImpl(Comment comment) {
-			return NichannelUtil.ExtractCommectContents(comment);
+		protected override CommentContents ExtractCommentContentsImpl(Comment comment) {
+			return NichannelUtil.ExtractCommentContents(comment);
 		}
 
 		/// <summary>
@@ -507,8 +507,8 @@ namespace Nicort.Providers.LiveRacing {
 			string[] parts = desc.WebEntityUrl.AbsolutePath.Trim('/').Split('/');
 
 			string postingUrl = GetPostingUrl(desc);
-			string refereUrl = GetRefererUrlForPosting(desc);
-			return new Nichannel.PostingSessionImpl(desc, postingUrl, refereUrl, parts[0], parts[1], author, mailto, body);
+			string refererUrl = GetRefererUrlForPosting(desc);
+			return new Nichannel.PostingSessionImpl(desc, postingUrl, refererUrl, parts[0], parts[1], author, mailto, body);
 		}
 
 		protected string GetPostingUrl(ArticleDesc desc) {
@@ -693,8 +693,8 @@ namespace Nicort.Providers{
 		/// nothing.
 		/// </summary>
 		public static void ReleaseDataSet(Uri url) {
-			int idPlayer = Int32.Parse(url.AbsolutePath.Split('/').Last());
-			dict.Remove(idPlayer);
+			int id = Int32.Parse(url.AbsolutePath.Split('/').Last());
+			dict.Remove(id);
 		}
 
 		protected override bool ParseUrlImpl(Uri location, out BoardDesc? bdesc, out ArticleDesc? adesc) {
@@ -707,11 +707,11 @@ namespace Nicort.Providers{
 			// The last segment is the id, so "/3" gives board "3" with thread "0". A trailing
 			// slash or a non-numeric segment makes Int32.Parse throw, and the id is not checked
 			// against the table here.
-			int idArticle = Int32.Parse(location.AbsolutePath.Split('/').Last());
-			BoardKey key = new BoardKey(this, idArticle.ToString());
+			int id = Int32.Parse(location.AbsolutePath.Split('/').Last());
+			BoardKey key = new BoardKey(this, id.ToString());
 			ArticleKey akey = new ArticleKey(key, "0");
-			bdesc = new BoardDesc(key, Domain, idArticle.ToString());
-			adesc = new ArticleDesc(akey, Domain, idArticle.ToString(), "0");
+			bdesc = new BoardDesc(key, Domain, id.ToString());
+			adesc = new ArticleDesc(akey, Domain, id.ToString(), "0");
 			return true;
 		}
 
@@ -747,8 +747,8 @@ namespace Nicort.Providers{
 			throw new NotSupportedException();
 		}
 
-		protected override CommentContents ExtractCommectContentsImpl(Comment comment) {
-			return NichannelUtil.ExtractCommectContents(comment);
+		protected override CommentContents ExtractCommentContentsImpl(Comment comment) {
+			return NichannelUtil.ExtractCommentContents(comment);
 		}
 
 		protected override CommentType CheckCommentTypeImpl(int number, string[] body, string[] data) {
@@ -820,7 +820,7 @@ namespace Nicort.Providers.Demonstration {
 			return CommentType.Normal;
 		}
 
-		protected override CommentContents ExtractCommectContentsImpl(Comment comment) {
+		protected override CommentContents ExtractCommentContentsImpl(Comment comment) {
 			// Only the comment and its time are filled; every other part stays null.
 			return new CommentContents(comment, null, null, null, null, null, comment.Time, null);
 		}
@@ -899,8 +899,8 @@ namespace Nicort.Providers.Shitaraba {
 			return NichannelUtil.CheckCommentType(number, data[0], data[1], data[2], true);
 		}
 
-		protected override CommentContents ExtractCommectContentsImpl(Comment comment) {
-			return NichannelUtil.ExtractCommectContents(comment);
+		protected override CommentContents ExtractCommentContentsImpl(Comment comment) {
+			return NichannelUtil.ExtractCommentContents(comment);
 		}
 
 		/// <summary>
@@ -911,18 +911,18 @@ namespace Nicort.Providers.Shitaraba {
 		protected override PostingSession CreatePostingSessionImpl(ArticleDesc desc, string author, string mailto, string[] body) {
 			string[] parts = desc.WebEntityUrl.AbsolutePath.Trim('/').Split('/');
 			string postingUrl = GetPostingUrl(desc);
-			string refereUrl = GetRefererUrlForPosting(desc);
-			Nichannel.PostingSessionImpl context = new Nichannel.PostingSessionImpl(desc, postingUrl, refereUrl, parts[1], parts[2], author, mailto, body);
+			string refererUrl = GetRefererUrlForPosting(desc);
+			Nichannel.PostingSessionImpl session = new Nichannel.PostingSessionImpl(desc, postingUrl, refererUrl, parts[1], parts[2], author, mailto, body);
 			// Switches the session to EUC-JP so the form is encoded, and the reply decoded, in the
 			// board's charset.
-			context.EncodingName = this.Encoding.WebName;
-			context["DIR"] = parts[0];
-			context.ChangeFieldName("bbs", "BBS");
-			context.ChangeFieldName("key", "KEY");
-			context.ChangeFieldName("time", "TIME");
-			context.ChangeFieldName("FROM", "NAME");
-			context.ChangeFieldName("mail", "MAIL");
-			return context;
+			session.EncodingName = this.Encoding.WebName;
+			session["DIR"] = parts[0];
+			session.ChangeFieldName("bbs", "BBS");
+			session.ChangeFieldName("key", "KEY");
+			session.ChangeFieldName("time", "TIME");
+			session.ChangeFieldName("FROM", "NAME");
+			session.ChangeFieldName("mail", "MAIL");
+			return session;
 		}
 
 		/// <summary>

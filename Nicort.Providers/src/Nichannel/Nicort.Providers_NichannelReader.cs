@@ -105,7 +105,7 @@ namespace Nicort.Providers.Nichannel {
 			return type;
 		}
 
-		public static CommentContents ExtractCommectContents(Comment comment) {
+		public static CommentContents ExtractCommentContents(Comment comment) {
 			string author = comment.Data[0];
 			string trip = null;
 			Match m = reTrip.Match(author);
