@@ -1,5 +1,5 @@
 /*
- * Runs the jobs of both parts the way a viewer would: boards, threads, read, post, replay and p2p.
+ * Runs both parts the way a viewer would: boards, threads, read, post, replay and p2p.
  * Run it with http_proxy pointing at the stand-in sites server of stubs/.
  */
 using System;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Nicort.Tests {
 	/// <summary>
-	/// The site jobs against a fresh stand-in server per test, reached as the HTTP proxy.
+	/// The site services and providers against a fresh stand-in server per test, reached as the HTTP proxy.
 	/// </summary>
 	public class SitesTests : IDisposable {
 		static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);

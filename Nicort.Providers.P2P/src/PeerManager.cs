@@ -415,8 +415,7 @@ namespace Nicort.Providers.P2P {
 
 		internal static ArticleKey ConvertToArticleKey(PeerSession session, string receivedLocation) {
 			if (session.ProtocolVersion >= Protocol.VersionToUseLocationId) {
-				ArticleKey artKey = ArticleKey.Parse(receivedLocation);
-				return artKey;
+				return ArticleKey.Parse(receivedLocation);
 			}
 			if (receivedLocation.EndsWith(".dat")) receivedLocation = receivedLocation.Substring(0, receivedLocation.Length - 4);
 			return ArticleKey.Parse(string.Format("http://2ch.net/{0}", receivedLocation));

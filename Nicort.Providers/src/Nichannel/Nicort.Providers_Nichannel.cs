@@ -20,7 +20,6 @@ using System.Web;
 using Nicort.Providers.Demonstration;
 using Nicort.Providers.LiveRacing;
 using Nicort.Providers.Nichannel;
-using System.Xml.Schema;
 
 namespace Nicort.Providers.Nichannel {
 	/// <summary>
@@ -784,7 +783,7 @@ namespace Nicort.Providers.Demonstration {
 		}
 
 		protected override bool ParseUrlImpl(Uri location, out BoardDesc? bdesc, out ArticleDesc? adesc) {
-			if (location.Host != "demo.nicort.jp") {
+			if (location.Host != Domain) {
 				bdesc = null;
 				adesc = null;
 				return false;
